@@ -284,7 +284,9 @@ namespace VideoPlayer{
 			try {
 				return ((ScriptObject)HtmlPage.Window.GetProperty("WebShop")).Invoke("getProperty", key);
 			} catch {
-				return getProperties()[key];
+				// Numbers come back as double, as the page's script gives them.
+				JsonValue value = getProperties()[key];
+				return value.JsonType == JsonType.Number ? (double)value : (object)value;
 			}
 		}
 		

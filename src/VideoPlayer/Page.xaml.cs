@@ -412,7 +412,7 @@ namespace VideoPlayer {
 				log(args.Result);
 				Media.SmoothStreamingSource = ToUri(args.Result);
 			} else if (result.Contains("logged in")) {
-				WebBrowser.Source = new Uri(Media.Source, "/video/login.do");
+				WebBrowser.Source = new Uri(ToUri(Source), "/video/login.do");
 				WebBrowser.Visibility = Visibility.Visible;
 				WebBrowser.LoadCompleted += WebBrowserLoaded;
 			} else {
@@ -464,7 +464,9 @@ namespace VideoPlayer {
 		
 		
 		private void PlaylistRead(object sender, DownloadStringCompletedEventArgs args) {
-			
+			// One media source a line; the first one is played.
+			var sources = args.Result.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+			if (sources.Length > 0) LoadMedia(sources[0].Trim());
 		}
 		
 		private void WebBrowserLoaded(object sender, NavigationEventArgs args) {
