@@ -539,11 +539,12 @@ namespace VideoPlayer {
 			if (App.isProperty("video.showCaptions")) { // read caption file
 				WebClient wc = new WebClient();
 				wc.DownloadStringCompleted += MarkersRead;
-				var src = (Media.Source == null ? Media.SmoothStreamingSource : Media.Source).ToString().Split('?')[0];
+				// A file played from the cache was opened with SetSource, so its path stands for it.
+				var src = (Media.Source == null ? Media.SmoothStreamingSource ?? new Uri(Source) : Media.Source).ToString().Split('?')[0];
 				// The caption file sits beside the media with its extension replaced by .smi. The
 				// query is stripped first, and a fresh GUID is added to get a new response each
 				// time.
-				wc.DownloadStringAsync(new Uri(Regex.Replace(src, ".[a-z]+$", ".smi?_guid=" + Guid.NewGuid().ToString()), UriKind.RelativeOrAbsolute));
+				wc.DownloadStringAsync(new Uri(Regex.Replace(src, ".[a-z0-9]+$", ".smi?_guid=" + Guid.NewGuid().ToString()), UriKind.RelativeOrAbsolute));
 			}
 
 			ControlsEnabled = true;

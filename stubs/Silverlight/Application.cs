@@ -129,7 +129,7 @@ namespace System.Windows
             return app;
         }
 
-        /// <summary>Runs the dispatcher until the condition holds, the window is closed, nothing is left to do or the clock passes the limit.</summary>
+        /// <summary>Runs the dispatcher until the condition holds, the window is closed, nothing is left to do or the clock has moved on by the limit.</summary>
         public static void Run(TimeSpan limit, Func<bool> until) => Dispatcher.Main.Run(limit, () => closed || until());
 
         /// <summary>The window is closed: the application exits.</summary>
@@ -219,6 +219,7 @@ namespace System.Windows.Threading
 
         internal void Run(TimeSpan limit, Func<bool> until)
         {
+            limit += Now;
             while (!until())
             {
                 Action next = null;
