@@ -17,7 +17,7 @@ using Xunit;
 public class SilverlightTests : IDisposable
 {
     static readonly string Served = Path.Combine(Path.GetTempPath(), "served-" + Guid.NewGuid());
-    static readonly string Origin = Serve();
+    internal static readonly string Origin = Serve();
     readonly TextWriter console = Console.Out;
     readonly StringWriter output = new StringWriter();
     App app;
@@ -341,5 +341,41 @@ public class SilverlightTests : IDisposable
         Start(false, "Debug=true", "Position=soon");
         Assert.Contains("page: console.group();\npage: console.log(\"Input string was not in a correct format.\");", output.ToString().Replace("\r", ""));
         Assert.Contains("page: console.groupEnd();", output.ToString());
+    }
+}
+
+public class LauncherTests
+{
+    static (int code, string error) Launch(string videos, params string[] args)
+    {
+        string launcher = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VideoPlayer.Desktop.exe");
+        var start = new System.Diagnostics.ProcessStartInfo("mono", "\"" + launcher + "\" " + string.Join(" ", args))
+            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardError = true };
+        start.EnvironmentVariables["XDG_VIDEOS_DIR"] = videos;
+        using (var run = System.Diagnostics.Process.Start(start))
+        {
+            string error = run.StandardError.ReadToEnd();
+            run.WaitForExit();
+            return (run.ExitCode, error);
+        }
+    }
+
+    [Fact]
+    public void TheLauncherStartsThePackagedPlayerOutOfTheBrowserAndEndsWithItsCode()
+    {
+        string videos = Path.Combine(Path.GetTempPath(), "videos-" + Guid.NewGuid());
+        string origin = SilverlightTests.Origin;
+        Assert.Equal((0, ""), Launch(videos, origin + "VideoPlayer.xap"));
+        string cached = Path.Combine(videos, "PrinoLin", "clip.mp4");
+        File.SetLastWriteTime(cached, new DateTime(2020, 1, 1));
+        Assert.Equal(0, Launch(videos, origin + "VideoPlayer.xap").code);
+        Assert.Equal(new DateTime(2020, 1, 1), File.GetLastWriteTime(cached));
+        string log = File.ReadAllText(Path.Combine(videos, "PrinoLin", "log.txt"));
+        Assert.Equal(2, log.Split('\n').Count(l => l.StartsWith("Startup")));
+        Assert.Equal(2, log.Split('\n').Count(l => l.StartsWith("Playing")));
+
+        var failed = Launch(videos);
+        Assert.Equal(-1 & 255, failed.code);
+        Assert.Contains("IndexOutOfRangeException", failed.error);
     }
 }

@@ -292,7 +292,7 @@ namespace System.Windows.Controls
         internal static void Load(object component, string resource)
         {
             var assembly = component.GetType().Assembly;
-            var context = new XamlSchemaContext();
+            var context = new Schema(new[] { typeof(Xaml).Assembly, assembly });
             var bindings = new List<Data.BindingExtension>();
             var settings = new XamlObjectWriterSettings { RootObjectInstance = component };
             settings.XamlSetValueHandler = (element, e) =>
@@ -311,6 +311,19 @@ namespace System.Windows.Controls
                 root.NameScope = writer.RootNameScope;
                 foreach (var storyboard in root.Resources.Values.OfType<Storyboard>()) storyboard.NameScope = writer.RootNameScope;
                 bindings.ForEach(b => b.Connect(writer.RootNameScope));
+            }
+        }
+
+        /// <summary>Types of the stand-in and the component's assembly; clr-namespace types are found by the assembly's short name.</summary>
+        class Schema : XamlSchemaContext
+        {
+            public Schema(IEnumerable<Reflection.Assembly> assemblies) : base(assemblies) { }
+
+            protected override XamlType GetXamlType(string xamlNamespace, string name, params XamlType[] typeArguments)
+            {
+                var clr = Text.RegularExpressions.Regex.Match(xamlNamespace, "^clr-namespace:(.*);assembly=(.*)$");
+                Type type = clr.Success ? ReferenceAssemblies.First(a => a.GetName().Name == clr.Groups[2].Value).GetType(clr.Groups[1].Value + "." + name) : null;
+                return type != null ? GetXamlType(type) : base.GetXamlType(xamlNamespace, name, typeArguments);
             }
         }
     }
