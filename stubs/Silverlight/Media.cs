@@ -89,7 +89,9 @@ namespace Microsoft.Web.Media.SmoothStreaming
     {
         Uri source, smoothSource;
         TimeSpan position;
-        DispatcherTimer clock;
+        readonly DispatcherTimer clock = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
+
+        public SmoothStreamingMediaElement() { clock.Tick += Advance; }
 
         public SmoothStreamingMediaElementState CurrentState { get; private set; }
         public bool AutoPlay { get; set; } = true;
@@ -248,11 +250,6 @@ namespace Microsoft.Web.Media.SmoothStreaming
 
         void SetState(SmoothStreamingMediaElementState state)
         {
-            if (clock == null)
-            {
-                clock = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
-                clock.Tick += Advance;
-            }
             if (state == SmoothStreamingMediaElementState.Playing) clock.Start(); else clock.Stop();
             if (CurrentState == state) return;
             CurrentState = state;
