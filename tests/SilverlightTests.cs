@@ -40,7 +40,8 @@ public class SilverlightTests : IDisposable
                 + "<SYNC Start=500><P Class=ENCC>Hello &amp; welcome</P><P Class=FRCC>Bonjour</P></SYNC>"
                 + "<SYNC Start=1500><P Class=ENCC>&nbsp;</P><P Class=FRCC>&nbsp;</P></SYNC></BODY></SAMI>",
             ["found.ismf"] = origin + "video.csm", ["login.ismf"] = "You are not logged in", ["gone.ismf"] = "Video not found",
-            ["list.playlist"] = "clip.mp4\r\nvideo.csm\r\n", ["text.mp4"] = "not a video",
+            ["list.playlist"] = "clip.mp4\r\nvideo.csm\r\n", ["text.mp4"] = "not a video", ["text.csm"] = "not a manifest",
+            ["high.csm"] = manifest.Replace("\"1500000\"", "\"2500000\"").Replace("\"800000\"", "\"2100000\""),
         };
         foreach (var f in files) File.WriteAllText(Path.Combine(Served, f.Key), f.Value);
         var server = new HttpListener();
@@ -111,7 +112,8 @@ public class SilverlightTests : IDisposable
         Plugin.UpdateAvailable = true;
         Start(true);
         Run(1);
-        Assert.Equal(Visibility.Visible, El<Button>("UpdateAvailable").Visibility);
+        Assert.Equal((Visibility.Visible, SmoothStreamingMediaElementState.Stopped), (El<Button>("UpdateAvailable").Visibility, Media.CurrentState));
+        Assert.StartsWith("Update Available", Text("StatusText"));
         Plugin.Close();
         string log = File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("XDG_VIDEOS_DIR"), "PrinoLin", "log.txt"));
         Assert.StartsWith("Startup\n", log.Replace("\r", ""));
@@ -124,16 +126,17 @@ public class SilverlightTests : IDisposable
     public void SavedChoicesAreAppliedAndSaved()
     {
         var settings = IsolatedStorageSettings.ApplicationSettings;
-        foreach (var (key, value) in new (string, object)[] { ("Captions", true), ("Mute", true), ("Volume", 0.25) })
+        foreach (var (key, value) in new (string, object)[] { ("Captions", false), ("Mute", true), ("Volume", 0.25) })
             if (settings.Contains(key)) settings[key] = value; else settings.Add(key, value);
         Start(false, "Source=clip.mp4");
-        Assert.Equal((true, true, 0.25), (El<ToggleButton>("CaptionsToggle").IsChecked == true, Media.IsMuted, Media.Volume));
+        Run(1);
+        Assert.Equal((false, Visibility.Collapsed, true, 0.25), (El<ToggleButton>("CaptionsToggle").IsChecked == true, El<Border>("Captions").Visibility, Media.IsMuted, Media.Volume));
 
         Click("MuteToggle", page);
         Click("CaptionsToggle", page);
         Drag((RangeBase)El<Grid>("Volume").Children[1], 0.75);
-        Assert.Equal((false, false, 0.75), ((bool)settings["Mute"], (bool)settings["Captions"], (double)settings["Volume"]));
-        Assert.Equal(0.75, Media.Volume);
+        Assert.Equal((false, true, 0.75), ((bool)settings["Mute"], (bool)settings["Captions"], (double)settings["Volume"]));
+        Assert.Equal((0.75, Visibility.Visible), (Media.Volume, El<Border>("Captions").Visibility));
     }
 
     [Fact]
@@ -271,7 +274,7 @@ public class SilverlightTests : IDisposable
     public void FailuresAreShownAndReportedToThePage()
     {
         foreach (var (source, status, type) in new[] { ("text.mp4", "Media Failed", "MediaFailed"), ("locked.csm", "DRM Licensing Failed", "MediaFailed"),
-            ("missing.csm", "Smooth Streaming Failed", "SmoothStreamingError") })
+            ("missing.csm", "Smooth Streaming Failed", "SmoothStreamingError"), ("text.csm", "Smooth Streaming Failed", "SmoothStreamingError") })
         {
             output.GetStringBuilder().Clear();
             Start(false, "Source=" + source);
@@ -285,7 +288,7 @@ public class SilverlightTests : IDisposable
     [Fact]
     public void BufferingIsShownAndAStallStepsTheBitrateDown()
     {
-        Start(false, "Source=clip.mp4");
+        Start(false, "Source=clip.mp4", "Position=1000");
         Run(1);
         Media.Buffer(0.3);
         Assert.Equal("Buffering 30%", Text("StatusText"));
@@ -293,6 +296,7 @@ public class SilverlightTests : IDisposable
         Run(5.1);
         Assert.Equal(new Uri(Origin + "clip.mp4?WMBitrate=750000"), Media.Source);
         Assert.InRange(Media.Position.TotalMilliseconds, at, at + 100);
+        Assert.Equal(0, Position.Minimum);
         Media.Buffer(0.2);
         Run(5.1);
         Assert.Equal(new Uri(Origin + "clip.mp4?WMBitrate=500000"), Media.Source);
@@ -310,6 +314,9 @@ public class SilverlightTests : IDisposable
             Assert.Equal((video, audio), (string.Join(" ", streams[0].SelectedTracks.Select(t => t.Bitrate)), string.Join(" ", streams[1].SelectedTracks.Select(t => t.Bitrate))));
             Assert.Equal(160d / 90, page.AspectRatio);
         }
+        page.LoadMedia("high.csm");
+        Run(0.5);
+        Assert.Equal((0, SmoothStreamingMediaElementState.Playing), (Media.ManifestInfo.Segments[0].AvailableStreams[0].SelectedTracks.Count, Media.CurrentState));
     }
 
     [Fact]

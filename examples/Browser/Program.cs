@@ -18,6 +18,7 @@ static class Program
         foreach (var name in new[] { "StatusText", "OverlayText", "CaptionText", "EndText" })
         {
             string text = ((TextBlock)page.FindName(name)).Text;
+            if (name == "CaptionText" && ((UIElement)page.FindName("Captions")).Visibility != Visibility.Visible) text += " (captions off)";
             if (shown.TryGetValue(name, out string was) && was == text) continue;
             shown[name] = text;
             Console.WriteLine(name + ": " + text);

@@ -745,7 +745,7 @@ namespace VideoPlayer {
 				bitrate -= 250;
 				// Saves the current spot so that MediaOpened seeks back to it after the source is
 				// swapped.
-				StartPosition = Convert.ToInt32(Media.Position.TotalMilliseconds);
+				MediaPosition = Convert.ToInt32(Media.Position.TotalMilliseconds) - StartPosition;
 				var newSource = ((Media.Source).ToString().Split('?'))[0] + "?WMBitrate=" + bitrate + "000";
 				log(newSource);
 				Media.Source = Regex.IsMatch(newSource, "^[a-zA-z]://") ? new Uri(newSource) : new Uri(Application.Current.Host.Source, newSource);

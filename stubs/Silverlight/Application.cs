@@ -74,9 +74,20 @@ namespace System.Windows
         public event EventHandler InstallStateChanged;
         public event EventHandler<CheckAndDownloadUpdateCompletedEventArgs> CheckAndDownloadUpdateCompleted;
 
-        /// <summary>Asks the origin whether a newer player is there; Plugin.UpdateAvailable is its answer.</summary>
-        public void CheckAndDownloadUpdateAsync() =>
-            Dispatcher.Main.BeginInvoke(() => CheckAndDownloadUpdateCompleted?.Invoke(this, new CheckAndDownloadUpdateCompletedEventArgs { UpdateAvailable = Plugin.UpdateAvailable }));
+        /// <summary>
+        /// Asks the origin whether a newer player is there; Plugin.UpdateAvailable is its answer. It
+        /// comes after a download's time on the dispatcher's clock, as the new player is fetched first.
+        /// </summary>
+        public void CheckAndDownloadUpdateAsync()
+        {
+            var download = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+            download.Tick += (s, e) =>
+            {
+                download.Stop();
+                CheckAndDownloadUpdateCompleted?.Invoke(this, new CheckAndDownloadUpdateCompletedEventArgs { UpdateAvailable = Plugin.UpdateAvailable });
+            };
+            download.Start();
+        }
 
         public bool Install()
         {

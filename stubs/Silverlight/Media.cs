@@ -139,8 +139,9 @@ namespace Microsoft.Web.Media.SmoothStreaming
                 smoothSource = value;
                 if (value == null) { Close(); return; }
                 SetState(SmoothStreamingMediaElementState.Opening);
-                Dispatcher.Main.Background(() => new System.Net.WebClient().DownloadString(value), ManifestRead,
-                    e => SmoothStreamingErrorOccurred?.Invoke(this, new SmoothStreamingErrorEventArgs { ErrorCode = 4001, ErrorMessage = "Manifest download failed: " + e.Message }));
+                // A manifest that can't be downloaded or isn't XML is a Smooth Streaming error.
+                Dispatcher.Main.Background(() => XElement.Parse(new System.Net.WebClient().DownloadString(value)), ManifestRead,
+                    e => SmoothStreamingErrorOccurred?.Invoke(this, new SmoothStreamingErrorEventArgs { ErrorCode = 4001, ErrorMessage = "Manifest failed: " + e.Message }));
             }
         }
 
@@ -206,9 +207,8 @@ namespace Microsoft.Web.Media.SmoothStreaming
             return output.Split('|');
         }
 
-        void ManifestRead(string xml)
+        void ManifestRead(XElement root)
         {
-            XElement root = XElement.Parse(xml);
             double scale = (double?)root.Attribute("TimeScale") ?? 10000000;
             var streams = root.Elements("StreamIndex").Select(s => new StreamInfo
             {
@@ -226,7 +226,8 @@ namespace Microsoft.Web.Media.SmoothStreaming
                 return;
             }
             StreamInfo video = streams.First(s => s.Type == MediaStreamType.Video);
-            DownloadTrackChanged?.Invoke(this, new TrackChangedEventArgs { NewTrack = video.SelectedTracks.OrderBy(t => t.Bitrate).Last() });
+            TrackInfo track = video.SelectedTracks.OrderBy(t => t.Bitrate).LastOrDefault();
+            if (track != null) DownloadTrackChanged?.Invoke(this, new TrackChangedEventArgs { NewTrack = track });
             XElement level = root.Element("StreamIndex").Element("QualityLevel");
             Opened((double)root.Attribute("Duration") * 1000 / scale, (int?)level.Attribute("MaxWidth") ?? 0, (int?)level.Attribute("MaxHeight") ?? 0);
         }
