@@ -78,16 +78,8 @@ namespace System.Windows
         /// Asks the origin whether a newer player is there; Plugin.UpdateAvailable is its answer. It
         /// comes after a download's time on the dispatcher's clock, as the new player is fetched first.
         /// </summary>
-        public void CheckAndDownloadUpdateAsync()
-        {
-            var download = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-            download.Tick += (s, e) =>
-            {
-                download.Stop();
-                CheckAndDownloadUpdateCompleted?.Invoke(this, new CheckAndDownloadUpdateCompletedEventArgs { UpdateAvailable = Plugin.UpdateAvailable });
-            };
-            download.Start();
-        }
+        public void CheckAndDownloadUpdateAsync() => DispatcherTimer.Once(TimeSpan.FromSeconds(1),
+            () => CheckAndDownloadUpdateCompleted?.Invoke(this, new CheckAndDownloadUpdateCompletedEventArgs { UpdateAvailable = Plugin.UpdateAvailable }));
 
         public bool Install()
         {
@@ -286,6 +278,15 @@ namespace System.Windows.Threading
         }
 
         internal void Fire() => Tick?.Invoke(this, EventArgs.Empty);
+
+        /// <summary>Runs the action once, after the time has passed on the dispatcher's clock.</summary>
+        internal static DispatcherTimer Once(TimeSpan time, Action apply)
+        {
+            var timer = new DispatcherTimer { Interval = time };
+            timer.Tick += (s, e) => { timer.Stop(); apply(); };
+            timer.Start();
+            return timer;
+        }
     }
 }
 

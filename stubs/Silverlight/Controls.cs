@@ -540,10 +540,7 @@ namespace System.Windows.Media.Animation
                 apply();
                 return;
             }
-            var timer = new Threading.DispatcherTimer { Interval = time };
-            timer.Tick += (s, e) => { timer.Stop(); apply(); };
-            running.Add(timer);
-            timer.Start();
+            running.Add(Threading.DispatcherTimer.Once(time, apply));
         }
     }
 }
