@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
@@ -95,8 +96,14 @@ public class SilverlightTests : IDisposable
     [Fact]
     public void StartupInTheBrowserReadsTheInitParameters()
     {
-        Start(false, "Color=#FF8000", "Locale=fr-CA", "AutoPlay=false", "Preview=true", "EndScreenText=Bye", "Position=100",
-            "StartPosition=200", "Duration=1000", "AspectRatio=1.5", "Overscan=0.05", "LargeUI=true", "Image=poster.png");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // its decimal separator is a comma
+        try
+        {
+            Start(false, "Color=#FF8000", "Locale=fr-CA", "AutoPlay=false", "Preview=true", "EndScreenText=Bye", "Position=100",
+                "StartPosition=200", "Duration=1000", "AspectRatio=1.5", "Overscan=0.05", "LargeUI=true", "Image=poster.png");
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
         Assert.Equal(Color.FromArgb(0xFF, 0xFF, 0x80, 0), ((SolidColorBrush)app.Resources["color"]).Color);
         Assert.Equal(("fr-CA", false, true, "Bye"), (page.Locale, Media.AutoPlay, page.Preview, page.EndScreenText));
         Assert.Equal((100d, 200d, 1000d, 1.5, 0.05, true), (page.MediaPosition, page.StartPosition, page.Duration, page.AspectRatio, page.Overscan, page.LargeUI));
@@ -148,6 +155,7 @@ public class SilverlightTests : IDisposable
             ("found.ism", () => Media.SmoothStreamingSource == new Uri(Origin + "video.csm")),
             ("login.ism", () => El<WebBrowser>("WebBrowser").Visibility == Visibility.Visible && El<WebBrowser>("WebBrowser").Source == new Uri(Origin + "video/login.do")),
             ("gone.ism", () => Text("StatusText") == "Video not found" && ScriptObject.Calls.Contains("onSilverlightError")),
+            ("missing.ism", () => Text("StatusText") == "Failed to Load Video" && ScriptObject.Calls.Contains("onSilverlightError")),
             ("list.playlist", () => Media.Source == new Uri(Origin + "clip.mp4")),
             ("player.xap", () => Media.Source == new Uri(Origin + "player.wvx")),
         };
@@ -175,6 +183,11 @@ public class SilverlightTests : IDisposable
         Run(1);
         Assert.Equal(new DateTime(2020, 1, 1), File.GetLastWriteTime(cached));
         Assert.Equal(SmoothStreamingMediaElementState.Playing, Media.CurrentState);
+
+        page.LoadMedia("missing.mp4");
+        Run(1);
+        Assert.Equal("Failed to Load Video", Text("StatusText"));
+        Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(cached), "missing.mp4")));
     }
 
     [Fact]

@@ -10,6 +10,7 @@ using System.Windows.Browser;
 using System.ComponentModel;
 using System.IO.IsolatedStorage;
 using System.Json;
+using System.Globalization;
 
 namespace VideoPlayer{
 	public partial class App : Application
@@ -97,19 +98,19 @@ namespace VideoPlayer{
 				page.EndScreenText = init["EndScreenText"];
 			}
 			if(init.ContainsKey("Position")) {
-				page.MediaPosition = Convert.ToDouble(init["Position"]);
+				page.MediaPosition = Convert.ToDouble(init["Position"], CultureInfo.InvariantCulture);
 			}
 			if(init.ContainsKey("StartPosition")) {
-				page.StartPosition = Convert.ToDouble(init["StartPosition"]);
+				page.StartPosition = Convert.ToDouble(init["StartPosition"], CultureInfo.InvariantCulture);
 			}
 			if(init.ContainsKey("Duration")) {
-				page.Duration = Convert.ToDouble(init["Duration"]);
+				page.Duration = Convert.ToDouble(init["Duration"], CultureInfo.InvariantCulture);
 			}
 			if(init.ContainsKey("AspectRatio")) {
-				page.AspectRatio = Convert.ToDouble(init["AspectRatio"]);
+				page.AspectRatio = Convert.ToDouble(init["AspectRatio"], CultureInfo.InvariantCulture);
 			}
 			if(init.ContainsKey("Overscan")) {
-				page.Overscan = Convert.ToDouble(init["Overscan"]);
+				page.Overscan = Convert.ToDouble(init["Overscan"], CultureInfo.InvariantCulture);
 			}
 			if(init.ContainsKey("LargeUI")) {
 				page.LargeUI = init["LargeUI"].ToLower() == "true";
@@ -155,7 +156,7 @@ namespace VideoPlayer{
 					LicenseAcquirer la = new LicenseAcquirer();
 					ub.Query = ub.Query.Substring(1);
 					if(init.ContainsKey("Persistent")) {
-						ub.Query += "&persistent=true";
+						ub.Query = ub.Query.Substring(1) + "&persistent=true";
 					}
 					la.LicenseServerUriOverride = ub.Uri;
 					if(init.ContainsKey("ExpirationDate")) {

@@ -83,7 +83,7 @@ namespace VideoPlayer {
 		private void MediaBackward(object sender, RoutedEventArgs args) {
 			Media.Pause();
 			mediaTimer.Stop();
-			ToggleIcon(PlayPauseButton, false, "Pause");
+			ToggleIcon(PlayPauseButton, false, "Play");
 			var p = Media.Position.TotalMilliseconds - 1000;
 			// Seeking back never goes below the window start.
 			Media.Position = TimeSpan.FromMilliseconds(Math.Max(p, Position.Minimum));
@@ -93,7 +93,7 @@ namespace VideoPlayer {
 		private void MediaForward(object sender, RoutedEventArgs args) {
 			Media.Pause();
 			mediaTimer.Stop();
-			ToggleIcon(PlayPauseButton, false, "Pause");
+			ToggleIcon(PlayPauseButton, false, "Play");
 			var p = Media.Position.TotalMilliseconds + 1000;
 			// Seeking forward clamps to the slider maximum; milliseconds must fit in an Int32.
 			Media.Position = new TimeSpan(0, 0, 0, 0, Convert.ToInt32((p > Position.Maximum) ? Position.Maximum : p));
@@ -393,7 +393,7 @@ namespace VideoPlayer {
 						OverlayText.Text = "Downloading...";
 					}
 				}
-				Media.SetPlaybackRate(8);
+				Media.SetPlaybackRate(1);
 			} else {
 				// In the browser, a .xap reference is swapped for the .wvx with the same name.
 				Media.Source = ToUri(source.Replace(".xap", ".wvx"));
@@ -407,7 +407,7 @@ namespace VideoPlayer {
 		}
 		
 		private void ManifestRead(object sender, DownloadStringCompletedEventArgs args) {
-			var result = args.Result.Trim();
+			var result = args.Error == null ? args.Result.Trim() : "";
 			if (result.StartsWith("http")) {
 				log(args.Result);
 				Media.SmoothStreamingSource = ToUri(args.Result);
@@ -481,9 +481,16 @@ namespace VideoPlayer {
 			LoadingProgress.Visibility = Visibility.Collapsed;
 			Overlay.Visibility = Visibility.Collapsed;
 			var mediaPath = args.UserState as string;
-			var stream = File.Create(mediaPath);
-			args.Result.CopyTo(stream);
-			stream.Close();
+			if (args.Error != null) {
+				log(args.Error);
+				UpdateStatus("Failed to Load Video");
+				Loading.Visibility = Visibility.Collapsed;
+				return;
+			}
+			using (var result = args.Result)
+			using (var stream = File.Create(mediaPath)) {
+				result.CopyTo(stream);
+			}
 			LoadMedia(mediaPath);
 		}
 		
@@ -521,6 +528,7 @@ namespace VideoPlayer {
 			Position.Minimum = StartPosition > 0 ? StartPosition : Media.StartPosition.TotalMilliseconds;
 			Position.Maximum = Duration > 0 ? StartPosition + Duration : Media.EndPosition.TotalMilliseconds;
 
+			mediaTimer.Stop();
 			mediaTimer = new DispatcherTimer();
 			mediaTimer.Tick += MediaTick;
 			mediaTimer.Interval = new TimeSpan(0, 0, 0, 0, 100);

@@ -1,7 +1,8 @@
 // Stand-in for the Smooth Streaming media element and Silverlight's PlayReady licensing. The element
 // opens progressive media with Debian's mediainfo (duration and size) and Smooth Streaming sources by
-// reading the manifest from its URL, and advances its position on the dispatcher's clock while
-// playing. The licence store holds no licence and the licence server always refuses.
+// reading the manifest from its URL, and advances its position at its playback rate on the
+// dispatcher's clock while playing. The licence store holds no licence and the licence server
+// always refuses.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -259,8 +260,8 @@ namespace Microsoft.Web.Media.SmoothStreaming
 
         void Advance(object sender, EventArgs e)
         {
-            TimeSpan from = position;
-            position = from + clock.Interval > EndPosition ? EndPosition : from + clock.Interval;
+            TimeSpan from = position, step = TimeSpan.FromTicks((long)(clock.Interval.Ticks * PlaybackRate));
+            position = from + step > EndPosition ? EndPosition : from + step;
             foreach (var marker in Markers.Where(m => m.Time > from && m.Time <= position).ToList())
                 MarkerReached?.Invoke(this, new TimelineMarkerRoutedEventArgs { Marker = marker, OriginalSource = this });
             if (position < EndPosition) return;
