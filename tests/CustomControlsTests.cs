@@ -169,7 +169,8 @@ public class CustomControlsTests
         JFile copy = AldevanFile.GetFileInFolder(movies, "b.mp4");
         AldevanFile.CopyFile(source, copy);
         Assert.Equal(100000, new System.IO.FileInfo(copy.AbsolutePath).Length);
-        Assert.Equal(".mp4", AldevanFile.GetFileExtension(copy.Name));
+        Assert.ThrowsAny<System.IO.IOException>(() => AldevanFile.CopyFile(source, new JFile("/dev/full")));
+        Assert.Equal((".mp4", ""), (AldevanFile.GetFileExtension(copy.Name), AldevanFile.GetFileExtension("clip")));
 
         AldevanFile.DeleteFileInFolder(movies, "a.mp4");
         Assert.False(source.Exists());
@@ -222,10 +223,14 @@ public class CustomControlsTests
         Assert.Equal("picked.mp4", AldevanFile.GetFilenameFromIntent(activity, Of("content://media/external/video/media/7")));
         Assert.Equal("clip.mp4", AldevanFile.GetFilenameFromIntent(activity, Of("file:///sdcard/Movies/clip.mp4")));
         Assert.Equal("/sdcard/DCIM/picked.mp4", AldevanFile.GetFileFromIntent(activity, Of("content://media/external/video/media/7")).AbsolutePath);
+        Assert.Null(AldevanFile.GetFileFromIntent(activity, Of("content://com.android.externalstorage.documents/document/1234-5678%3AMovies%2Fa.mp4")));
 
         string PathOf(string uri) => AldevanFile.GetFilePathFromURI(activity, AUri.Parse(uri));
         Assert.Equal(Device.StorageRoot + "/Movies/a.mp4", PathOf("content://com.android.externalstorage.documents/document/primary%3AMovies%2Fa.mp4"));
         Assert.Equal("/sdcard/Download/d.mp4", PathOf("content://com.android.providers.downloads.documents/document/12"));
+        Assert.Equal("/sdcard/Download/r.mp4", PathOf("content://com.android.providers.downloads.documents/document/raw%3A%2Fsdcard%2FDownload%2Fr.mp4"));
+        Assert.Null(PathOf("content://com.android.providers.downloads.documents/document/msf%3A5"));
+        Assert.Null(PathOf("content://com.android.providers.media.documents/document/document%3A9"));
         Assert.Equal("/sdcard/i.png", PathOf("content://com.android.providers.media.documents/document/image%3A3"));
         Assert.Equal("/sdcard/v.mp4", PathOf("content://com.android.providers.media.documents/document/video%3A5"));
         Assert.Equal("/sdcard/a.mp3", PathOf("content://com.android.providers.media.documents/document/audio%3A6"));

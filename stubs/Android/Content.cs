@@ -129,10 +129,11 @@ namespace Android.Content
             Rows[uri].Add(row);
         }
 
-        /// <summary>Serves the registered rows of the Uri; a selection "column=?" keeps the rows whose column is the argument.</summary>
+        /// <summary>Serves the registered rows of the Uri; a selection "column=?" keeps the rows whose column is the argument. A null Uri throws, as on the device.</summary>
         public Android.Database.ICursor Query(Android.Net.Uri uri, string[] projection, string selection, string[] selectionArgs, string sortOrder)
         {
-            if (uri == null || !Rows.TryGetValue(uri.ToString(), out var rows)) return null;
+            if (uri == null) throw new ArgumentNullException(nameof(uri));
+            if (!Rows.TryGetValue(uri.ToString(), out var rows)) return null;
             if (selection != null)
             {
                 string column = selection.Split('=')[0].Trim();

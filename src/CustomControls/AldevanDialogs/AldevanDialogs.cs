@@ -102,7 +102,7 @@ namespace CustomControls.AldevanDialogs
 
             builder.SetView(relative);
 
-            // The dialog is returned already shown. The caller owns it and must hide it.
+            // The dialog is returned already shown. The caller owns it and must dismiss it.
             AlertDialog dialog = builder.Create();
             dialog.Show();
 
@@ -196,9 +196,9 @@ namespace CustomControls.AldevanDialogs
                 OptionHandler optionHandler = optionHandlers[k];
                 button.Click += delegate
                 {
-                    // The dialog is hidden before the handler runs, so a handler can open a new
+                    // The dialog is dismissed before the handler runs, so a handler can open a new
                     // dialog without it stacking behind this one.
-                    dialog.Hide();
+                    dialog.Dismiss();
                     optionHandler.Hander?.Invoke(button, null);
                 };
             }
@@ -232,7 +232,7 @@ namespace CustomControls.AldevanDialogs
 
             buttonOkay.Click += delegate
             {
-                dialog.Hide();
+                dialog.Dismiss();
             };
 
             dialog.Show();

@@ -78,12 +78,17 @@ namespace CustomControls.AldevanLib
 
         public static void WriteTextToFile(Java.IO.File file, string text)
         {
-            // Any existing content is overwritten, not appended. If Write throws, the writer is
-            // left open.
+            // Any existing content is overwritten, not appended.
             FileWriter writer = new FileWriter(file);
-            writer.Write(text);
-            writer.Close();
-            writer.Dispose();
+            try
+            {
+                writer.Write(text);
+            }
+            finally
+            {
+                writer.Close();
+                writer.Dispose();
+            }
         }
 
         public static string GetTextFromFile(Java.IO.File file)
@@ -92,18 +97,24 @@ namespace CustomControls.AldevanLib
             string tempText = "";
             FileReader reader = new FileReader(file);
             BufferedReader bufReader = new BufferedReader(reader);
-            tempText = bufReader.ReadLine();
-            while (tempText != null)
+            try
             {
-                // Every line, including the last, gets "\n", so "a\nb" comes back as "a\nb\n". An
-                // empty file gives "".
-                finalText += tempText + "\n";
                 tempText = bufReader.ReadLine();
+                while (tempText != null)
+                {
+                    // Every line, including the last, gets "\n", so "a\nb" comes back as "a\nb\n". An
+                    // empty file gives "".
+                    finalText += tempText + "\n";
+                    tempText = bufReader.ReadLine();
+                }
             }
-            bufReader.Close();
-            bufReader.Dispose();
-            reader.Close();
-            reader.Dispose();
+            finally
+            {
+                bufReader.Close();
+                bufReader.Dispose();
+                reader.Close();
+                reader.Dispose();
+            }
             return finalText;
         }
 
@@ -243,7 +254,9 @@ namespace CustomControls.AldevanLib
         public static Java.IO.File GetFileFromIntent(Activity activity, Intent data)
         {
             Android.Net.Uri uri = data.Data;
-            Java.IO.File file = new Java.IO.File(GetFilePathFromURI(activity, uri));
+            // Null when no path can be found for the Uri.
+            string path = GetFilePathFromURI(activity, uri);
+            Java.IO.File file = path == null ? null : new Java.IO.File(path);
             return file;
         }
 
@@ -316,26 +329,27 @@ namespace CustomControls.AldevanLib
 
         public static string GetFileExtension(string fileName)
         {
-            // The result includes the dot: "clip.mp4" gives ".mp4". A name with no dot makes
-            // LastIndexOf return -1, and Substring then throws.
-            return fileName.Substring(fileName.LastIndexOf('.'));
+            // The result includes the dot: "clip.mp4" gives ".mp4". A name with no dot gives "".
+            int dot = fileName.LastIndexOf('.');
+            return dot < 0 ? "" : fileName.Substring(dot);
         }
 
         public static void CopyFile(Java.IO.File source, Java.IO.File destination)
         {
-            // Both channels are opened before the try block. If the second open fails, the first
-            // stream is never closed.
+            // The destination is opened inside the try block, so the source is closed even when
+            // that open fails.
             FileChannel inChannel =  (new FileInputStream(source)).Channel;
-            FileChannel outChannel = (new FileOutputStream(destination)).Channel;
+            FileChannel outChannel = null;
             try
             {
+                outChannel = (new FileOutputStream(destination)).Channel;
                 // Copies the whole source, from offset 0 to Size(), in one transfer. Any exception
-                // inside this block is swallowed, so a failed copy is not reported to the caller.
+                // inside this block is passed on to the caller once both channels are closed.
                 inChannel.TransferTo(0, inChannel.Size(), outChannel);
             }
             catch(Exception ex)
             {
-
+                throw;
             }
             finally
             {
@@ -379,9 +393,14 @@ namespace CustomControls.AldevanLib
                 else if (IsURIDownloadsDocument(uri))
                 {
                     string id = DocumentsContract.GetDocumentId(uri);
-                    // Downloads document ids are parsed as numbers. A non-numeric id makes
-                    // long.Parse throw.
-                    Android.Net.Uri contentUri = ContentUris.WithAppendedId(Android.Net.Uri.Parse("content://downloads/public_downloads"), long.Parse(id));
+                    // A "raw:" id holds the path itself. Other Downloads document ids are looked up
+                    // as numbers; an id that is no number (such as "msf:12") gives no path.
+                    if (id.StartsWith("raw:"))
+                        return id.Substring(4);
+                    long number;
+                    if (!long.TryParse(id, out number))
+                        return null;
+                    Android.Net.Uri contentUri = ContentUris.WithAppendedId(Android.Net.Uri.Parse("content://downloads/public_downloads"), number);
 
                     return GetURIDataColumn(context, contentUri, null, null);
                 }
@@ -393,8 +412,7 @@ namespace CustomControls.AldevanLib
                     string type = split[0];
 
                     Android.Net.Uri contentUri = null;
-                    // If the type is none of image, video or audio, contentUri stays null and the
-                    // query goes to a null Uri.
+                    // A type other than image, video or audio gives no path.
                     if ("image".Equals(type))
                     {
                         contentUri = MediaStore.Images.Media.ExternalContentUri;
@@ -406,6 +424,10 @@ namespace CustomControls.AldevanLib
                     else if ("audio".Equals(type))
                     {
                         contentUri = MediaStore.Audio.Media.ExternalContentUri;
+                    }
+                    else
+                    {
+                        return null;
                     }
 
                     string selection = "_id=?";
