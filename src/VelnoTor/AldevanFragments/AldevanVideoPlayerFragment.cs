@@ -52,7 +52,7 @@ namespace VelnoTor.AldevanFragments
 
         public void LoadVideo(Android.Net.Uri uri)
         {
-            // The loading dialog is shown before the Uri is set. Prepared or Error hides it. If
+            // The loading dialog is shown before the Uri is set. Prepared or Error dismisses it. If
             // neither event arrives, it stays on screen.
             LoadingDialog = AldevanDialogs.LoadingDialog(Activity, "Preparing Video", "Please wait!");
             Player_VV.SetVideoURI(uri);
@@ -75,13 +75,13 @@ namespace VelnoTor.AldevanFragments
         {
             // LoadingDialog is only set by LoadVideo. An event that arrives before any LoadVideo
             // would hit a null field.
-            LoadingDialog.Hide();
+            LoadingDialog.Dismiss();
             Android.Util.Log.Info("AldevanVideoPlayerFragment", "Error");
         }
 
         private void Player_VV_Prepared(object sender, EventArgs e)
         {
-            LoadingDialog.Hide();
+            LoadingDialog.Dismiss();
             Android.Util.Log.Info("AldevanVideoPlayerFragment", "Prepared");
         }
     }
