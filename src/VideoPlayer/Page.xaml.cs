@@ -217,8 +217,8 @@ namespace VideoPlayer {
 			OverlayText.FontSize = captionHeight;
 			EndText.FontSize     = captionHeight * 2;
 			
-			((MediaRoot.RenderTransform as ScaleTransform)).ScaleX = scale;
-			((MediaRoot.RenderTransform as ScaleTransform)).ScaleY = scale;
+			(MediaRoot.RenderTransform as ScaleTransform).ScaleX = scale;
+			(MediaRoot.RenderTransform as ScaleTransform).ScaleY = scale;
 			
 			Controls.RowDefinitions[2].Height = new GridLength(scale * 22);
 			Controls.RowDefinitions[3].Height = new GridLength(captionP);
@@ -233,33 +233,33 @@ namespace VideoPlayer {
 			Controls.ColumnDefinitions[16].Width = new GridLength(captionP);
 			HideTooltip(FullscreenToggle, null);
 			
-			((((((PlayPauseButton.Content as Grid)).Children[0] as Rectangle)).Fill.Transform as TranslateTransform)).Y = (1-scale) * 22;
-			((((((PlayPauseButton.Content as Grid)).Children[1] as Rectangle)).Fill.Transform as TranslateTransform)).Y = (1-scale) * 22;
-			((((StopButton.Content      as Rectangle)).Fill.Transform as TranslateTransform)).Y = (1-scale) * 22;
-			((((ForwardButton.Content   as Rectangle)).Fill.Transform as TranslateTransform)).Y = (1-scale) * 22;
-			((((BackwardButton.Content  as Rectangle)).Fill.Transform as TranslateTransform)).Y = (1-scale) * 22;
-			((((((CaptionsToggle.Content as Grid)).Children[0] as Rectangle)).Fill.Transform as TranslateTransform)).Y = (1-scale) * 22;
-			((((((CaptionsToggle.Content as Grid)).Children[1] as Rectangle)).Fill.Transform as TranslateTransform)).Y = (1-scale) * 22;
-			((((((MuteToggle.Content as Grid)).Children[0] as Rectangle)).Fill.Transform as TranslateTransform)).Y = (1-scale) * 22;
-			((((((MuteToggle.Content as Grid)).Children[1] as Rectangle)).Fill.Transform as TranslateTransform)).Y = (1-scale) * 22;
-			((((((FullscreenToggle.Content as Grid)).Children[0] as Rectangle)).Fill.Transform as TranslateTransform)).Y = (1-scale) * 22;
-			((((((FullscreenToggle.Content as Grid)).Children[1] as Rectangle)).Fill.Transform as TranslateTransform)).Y = (1-scale) * 22;
+			(((PlayPauseButton.Content as Grid).Children[0] as Rectangle).Fill.Transform as TranslateTransform).Y = (1-scale) * 22;
+			(((PlayPauseButton.Content as Grid).Children[1] as Rectangle).Fill.Transform as TranslateTransform).Y = (1-scale) * 22;
+			((StopButton.Content      as Rectangle).Fill.Transform as TranslateTransform).Y = (1-scale) * 22;
+			((ForwardButton.Content   as Rectangle).Fill.Transform as TranslateTransform).Y = (1-scale) * 22;
+			((BackwardButton.Content  as Rectangle).Fill.Transform as TranslateTransform).Y = (1-scale) * 22;
+			(((CaptionsToggle.Content as Grid).Children[0] as Rectangle).Fill.Transform as TranslateTransform).Y = (1-scale) * 22;
+			(((CaptionsToggle.Content as Grid).Children[1] as Rectangle).Fill.Transform as TranslateTransform).Y = (1-scale) * 22;
+			(((MuteToggle.Content as Grid).Children[0] as Rectangle).Fill.Transform as TranslateTransform).Y = (1-scale) * 22;
+			(((MuteToggle.Content as Grid).Children[1] as Rectangle).Fill.Transform as TranslateTransform).Y = (1-scale) * 22;
+			(((FullscreenToggle.Content as Grid).Children[0] as Rectangle).Fill.Transform as TranslateTransform).Y = (1-scale) * 22;
+			(((FullscreenToggle.Content as Grid).Children[1] as Rectangle).Fill.Transform as TranslateTransform).Y = (1-scale) * 22;
 			
 			Position.Margin = new Thickness(scale * 5, 0, scale * 5, 0);
 			
 			Tooltip.Padding = new Thickness(scale * 8);
 			Tooltip.CornerRadius = new CornerRadius(scale * 8);
-			(((Tooltip.Child as TextBlock))).FontSize = scale * 12;
+			(Tooltip.Child as TextBlock).FontSize = scale * 12;
 			Canvas.SetTop(Tooltip, scale * -32 - 1);
 			
 			Canvas.SetTop(Volume, -scale * 110);
 			Volume.Width  = scale * 22 + 2;
 			Volume.Height = scale * 110;
-			(((Volume.Children[0] as Rectangle))).Width = scale * 22 + 2;
-			(((Volume.Children[0] as Rectangle))).Height = scale * 110 - 1;
-			(((Volume.Children[1] as PositionSlider))).Width = scale * 22;
-			(((Volume.Children[1] as PositionSlider))).Height = scale * 100;
-			(((Volume.Children[1] as PositionSlider))).Margin = new Thickness(1, scale * 5, 1, scale * 5-1);
+			(Volume.Children[0] as Rectangle).Width = scale * 22 + 2;
+			(Volume.Children[0] as Rectangle).Height = scale * 110 - 1;
+			(Volume.Children[1] as PositionSlider).Width = scale * 22;
+			(Volume.Children[1] as PositionSlider).Height = scale * 100;
+			(Volume.Children[1] as PositionSlider).Margin = new Thickness(1, scale * 5, 1, scale * 5-1);
 		}
 		
 		private void ShowControls(object sender, RoutedEventArgs args) {
@@ -575,40 +575,40 @@ namespace VideoPlayer {
 				Regex       brEx      = new Regex(@"<br/?>", opts);
 				Regex       tagEx     = new Regex(@"<[^>]*>", opts);
 				string      cc        = "";
-				string      styles    = ((Capture) styleEx.Match(args.Result).Groups[1]).Value;
+				string      styles    = styleEx.Match(args.Result).Groups[1].Value;
 				var         ccs       = styleExEx.Matches(styles);
 				if (ccs.Count > 0) {
 					foreach (Match m in ccs) {
-						log(((Capture) m.Groups[2]).Value.ToLower() + " == " + Locale.ToLower() + "? " + (((Capture) m.Groups[2]).Value.ToLower() == Locale.ToLower()));
+						log(m.Groups[2].Value.ToLower() + " == " + Locale.ToLower() + "? " + (m.Groups[2].Value.ToLower() == Locale.ToLower()));
 						// An exact locale match wins and ends the search. A match on the
 						// two-letter language is kept, but the loop keeps looking for an exact
 						// match.
-						if (((Capture) m.Groups[2]).Value.ToLower() == Locale.ToLower()) {
-							cc = ((Capture) m.Groups[1]).Value;
+						if (m.Groups[2].Value.ToLower() == Locale.ToLower()) {
+							cc = m.Groups[1].Value;
 							break;
 						}
-						log(((Capture) m.Groups[2]).Value.ToLower() + " == " + Locale.ToLower().Substring(0, 2) + "? " + (((Capture) m.Groups[2]).Value.ToLower() == Locale.ToLower().Substring(0, 2)));
-						if (((Capture) m.Groups[2]).Value.ToLower() == Locale.ToLower().Substring(0, 2)) {
-							cc = ((Capture) m.Groups[1]).Value;
+						log(m.Groups[2].Value.ToLower() + " == " + Locale.ToLower().Substring(0, 2) + "? " + (m.Groups[2].Value.ToLower() == Locale.ToLower().Substring(0, 2)));
+						if (m.Groups[2].Value.ToLower() == Locale.ToLower().Substring(0, 2)) {
+							cc = m.Groups[1].Value;
 						}
 					}
 					// When the file declares language classes but none fits the locale, no
 					// captions are added at all.
 					if (cc == "") return; // don't show CC if matching locale not found
 				}
-				string body  = ((Capture) bodyEx.Match(args.Result).Groups[1]).Value;
+				string body  = bodyEx.Match(args.Result).Groups[1].Value;
 				var    syncs = syncEx.Matches(body);
 				if (syncs.Count > 0) {
 					foreach (Match sync in syncs) {
-						var ps = pEx.Matches(((Capture) sync.Groups[2]).Value);
+						var ps = pEx.Matches(sync.Groups[2].Value);
 						foreach (Match p in ps) {
-							if (((Capture) p.Groups[1]).Value == cc) { // class = cc
+							if (p.Groups[1].Value == cc) { // class = cc
 								TimelineMarker marker = new TimelineMarker();
 								marker.Type = "CC";
 								// Line breaks become spaces, then entities are decoded, <br>
 								// becomes a newline, and remaining tags are stripped.
-								marker.Text = tagEx.Replace(brEx.Replace(HttpUtility.HtmlDecode((((Capture) p.Groups[2]).Value.Replace("\r\n", " "))), "\n"), "").Trim();
-								marker.Time = new TimeSpan(0, 0, 0, 0, Convert.ToInt32(((Capture) sync.Groups[1]).Value));
+								marker.Text = tagEx.Replace(brEx.Replace(HttpUtility.HtmlDecode(p.Groups[2].Value.Replace("\r\n", " ")), "\n"), "").Trim();
+								marker.Time = new TimeSpan(0, 0, 0, 0, Convert.ToInt32(sync.Groups[1].Value));
 								Media.Markers.Add(marker);
 								// Only the first paragraph with the chosen class in each sync
 								// block becomes a marker.
@@ -754,7 +754,7 @@ namespace VideoPlayer {
 				// Saves the current spot so that MediaOpened seeks back to it after the source is
 				// swapped.
 				MediaPosition = Convert.ToInt32(Media.Position.TotalMilliseconds) - StartPosition;
-				var newSource = ((Media.Source).ToString().Split('?'))[0] + "?WMBitrate=" + bitrate + "000";
+				var newSource = Media.Source.ToString().Split('?')[0] + "?WMBitrate=" + bitrate + "000";
 				log(newSource);
 				Media.Source = Regex.IsMatch(newSource, "^[a-zA-z]://") ? new Uri(newSource) : new Uri(Application.Current.Host.Source, newSource);
 			}
@@ -823,11 +823,11 @@ namespace VideoPlayer {
 
 		private void invoke(string name) {
 			// Calls into the page are dropped when it does not define the function.
-			try { ((ScriptObject) HtmlPage.Window).Invoke(name); } catch { }
+			try { HtmlPage.Window.Invoke(name); } catch { }
 		}
 		
 		private void invoke(string name, object[] args) {
-			try { ((ScriptObject) HtmlPage.Window).Invoke(name, args); } catch { }
+			try { HtmlPage.Window.Invoke(name, args); } catch { }
 		}
 	}
 }
