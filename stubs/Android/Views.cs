@@ -326,8 +326,6 @@ namespace Android.Graphics
 
     public static class BitmapFactory
     {
-        public class Options : Java.Lang.Object { }
-
         public static Bitmap DecodeFile(string pathName)
         {
             try { return new Bitmap(new System.Drawing.Bitmap(pathName)); } catch (Exception) { return null; }

@@ -172,7 +172,7 @@ namespace CustomControls.AldevanDialogs
                 Button button = new Button(activity);
                 button.SetBackgroundColor(Color.Transparent);
                 button.SetTextColor(Color.Orange);
-                button.Text = (optionHandler.Text);
+                button.Text = optionHandler.Text;
                 button.LayoutParameters = new ViewGroup.LayoutParams(-1, -1);
                 // The same letter-or-digit filter is applied to each button, so option texts are
                 // likely to lose spaces and punctuation.

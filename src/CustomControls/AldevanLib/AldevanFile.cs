@@ -123,8 +123,7 @@ namespace CustomControls.AldevanLib
             // With null this is the app's own root folder on external storage. Android can return
             // null here when that storage is unavailable, and GetTempFolder and RecreateTempFolder
             // would then throw.
-            Java.IO.File folder = activity.GetExternalFilesDir(null);
-            return folder;
+            return activity.GetExternalFilesDir(null);
         }
 
         public static Java.IO.File GetTempFolder(Activity activity, string tempFolderName)
@@ -181,21 +180,16 @@ namespace CustomControls.AldevanLib
 
         public static Bitmap GetBitmapFromFile(string filePath)
         {
-            BitmapFactory.Options options = new BitmapFactory.Options();
-            Bitmap bitmap = BitmapFactory.DecodeFile(filePath);
-            return bitmap;
+            return BitmapFactory.DecodeFile(filePath);
         }
 
         public static Bitmap GetBitmapFromFile(Java.IO.File file)
         {
-            BitmapFactory.Options options = new BitmapFactory.Options();
-            Bitmap bitmap = BitmapFactory.DecodeFile(file.AbsolutePath);
-            return bitmap;
+            return BitmapFactory.DecodeFile(file.AbsolutePath);
         }
 
         public static Bitmap GetBitmapFromIntent(Activity activity, Intent data)
         {
-            Bundle serverResults = data.Extras;
             System.IO.Stream imageStream = activity.ContentResolver.OpenInputStream(data.Data);
             Bitmap bitmap = BitmapFactory.DecodeStream(imageStream);
             imageStream.Dispose();
@@ -222,7 +216,6 @@ namespace CustomControls.AldevanLib
             Android.Net.Uri uri = data.Data;
             string uriString = uri.ToString();
             Java.IO.File myFile = new Java.IO.File(uriString);
-            string path = myFile.AbsolutePath;
             string displayName = null;
 
             if (uriString.StartsWith("content://"))
@@ -256,14 +249,12 @@ namespace CustomControls.AldevanLib
             Android.Net.Uri uri = data.Data;
             // Null when no path can be found for the Uri.
             string path = GetFilePathFromURI(activity, uri);
-            Java.IO.File file = path == null ? null : new Java.IO.File(path);
-            return file;
+            return path == null ? null : new Java.IO.File(path);
         }
 
         public static Java.IO.File GetExternalStorageFolder()
         {
-            Java.IO.File file = Android.OS.Environment.ExternalStorageDirectory;
-            return file;
+            return Android.OS.Environment.ExternalStorageDirectory;
         }
 
         public static Java.IO.File GetFolderInExternalStorageFolder(string foldername)
@@ -323,8 +314,7 @@ namespace CustomControls.AldevanLib
 
         public static System.IO.Stream GetFileStream(Java.IO.File file, System.IO.FileMode mode, System.IO.FileAccess access)
         {
-            System.IO.FileStream fileStream = new System.IO.FileStream(file.AbsolutePath, mode, access);
-            return fileStream;
+            return new System.IO.FileStream(file.AbsolutePath, mode, access);
         }
 
         public static string GetFileExtension(string fileName)
@@ -346,10 +336,6 @@ namespace CustomControls.AldevanLib
                 // Copies the whole source, from offset 0 to Size(), in one transfer. Any exception
                 // inside this block is passed on to the caller once both channels are closed.
                 inChannel.TransferTo(0, inChannel.Size(), outChannel);
-            }
-            catch(Exception ex)
-            {
-                throw;
             }
             finally
             {
