@@ -37,7 +37,7 @@ namespace CustomControls.AldevanDialogs
             text_ET.Hint = "Enter text here!";
             text_ET.SetMaxLines(1);
             text_ET.InputType = InputTypes.ClassText;
-            text_ET.LayoutParameters = new ViewGroup.LayoutParams(-1, -1);
+            text_ET.LayoutParameters = new ViewGroup.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
             builder.SetPositiveButton("Done", delegate (object o, DialogClickEventArgs a)
             {
                 // An empty entry is reported to the handler as null, not "", so handlers must
@@ -119,7 +119,7 @@ namespace CustomControls.AldevanDialogs
             text_ET.Hint = "Enter text here!";
             text_ET.SetMaxLines(1);
             text_ET.InputType = InputTypes.ClassText;
-            text_ET.LayoutParameters = new ViewGroup.LayoutParams(-1, -1);
+            text_ET.LayoutParameters = new ViewGroup.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
             // Only letters and digits can be typed, so the name cannot contain a dot or a path
             // separator. The extension comes only from the spinner.
             text_ET.SetFilters(new IInputFilter[] { new InputFilterOnlyLetterOrDigit() });
@@ -128,7 +128,7 @@ namespace CustomControls.AldevanDialogs
             arrayAdapter.SetDropDownViewResource(Android.Resource.Layout.SimpleSpinnerDropDownItem);
             extensions_SP.Adapter = arrayAdapter;
 
-            extensions_SP.LayoutParameters = new LinearLayout.LayoutParams(-2, -2);
+            extensions_SP.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
             ((LinearLayout.LayoutParams)extensions_SP.LayoutParameters).Gravity = GravityFlags.Right;
             LinearLayout linearLayout = new LinearLayout(activity);
             linearLayout.Orientation = Orientation.Vertical;
@@ -173,7 +173,7 @@ namespace CustomControls.AldevanDialogs
                 button.SetBackgroundColor(Color.Transparent);
                 button.SetTextColor(Color.Orange);
                 button.Text = optionHandler.Text;
-                button.LayoutParameters = new ViewGroup.LayoutParams(-1, -1);
+                button.LayoutParameters = new ViewGroup.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
                 // The same letter-or-digit filter is applied to each button, so option texts are
                 // likely to lose spaces and punctuation.
                 button.SetFilters(new IInputFilter[] { new InputFilterOnlyLetterOrDigit() });
@@ -227,7 +227,7 @@ namespace CustomControls.AldevanDialogs
             builder.SetView(scrollView);
 
             AlertDialog dialog = builder.Create();
-            buttonOkay.LayoutParameters = new LinearLayout.LayoutParams(-2, -2);
+            buttonOkay.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
             ((LinearLayout.LayoutParams)buttonOkay.LayoutParameters).Gravity = GravityFlags.Right;
 
             buttonOkay.Click += delegate
