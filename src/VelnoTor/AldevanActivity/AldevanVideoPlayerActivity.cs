@@ -43,8 +43,7 @@ namespace VelnoTor.AldevanActivity
                 {
                     if(Intent.Action == Intent.ActionView)
                     {
-                        var uri = Intent.Data;
-                        Player_NVPF.LoadVideo(uri);
+                        Player_NVPF.LoadVideo(Intent.Data);
                     }
                 }
             }
